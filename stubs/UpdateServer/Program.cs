@@ -81,13 +81,14 @@ internal sealed class UpdateHost
         var head = new StringBuilder();
         var one = new byte[1];
         // Byte by byte, so nothing past the head (the TLS handshake after CONNECT) is consumed.
-        while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
+        while (head.Length < 4 || head.ToString(head.Length - 4, 4) != "\r\n\r\n")
         {
             if (await stream.ReadAsync(one) == 0)
                 throw new EndOfStreamException("La conexión se cerró antes de la petición.");
             head.Append((char)one[0]);
         }
-        return head.ToString()[..head.ToString().IndexOf('\r')];
+        var text = head.ToString();
+        return text[..text.IndexOf('\r')];
     }
 
     private async Task<string> SendManifestAsync(Stream stream)
